@@ -127,6 +127,7 @@ public sealed class LoginForm : Form
                                    ClientSize.Height - 56 - terms.PreferredHeight - 6);
         terms.LinkClicked += (_, _) => { using var dialog = new TermsForm(); dialog.ShowDialog(this); };
         Controls.Add(terms);
+        terms.BringToFront();
 
         var previous = _config.Login;
         if (previous != null)

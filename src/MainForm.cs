@@ -1467,7 +1467,7 @@ public sealed class MainForm : Form
         {
             // An unreadable payload is rejected even when Accept was pressed, because nothing
             // could be posted from it.
-            _store.DecidePhoneEntry(id, accept: false, "", "The entry could not be read on the PC.");
+            _store.DecidePhoneEntry(id, posted: false, "", "The entry could not be read on the PC.");
             Say("Phone entry " + row.Ref + " rejected: unreadable.", isError: true);
             _entriesSeen = -1;
             RefreshEntries();
@@ -1487,7 +1487,7 @@ public sealed class MainForm : Form
                 return;
             }
 
-            _store.DecidePhoneEntry(id, accept: false, "", reason.Trim());
+            _store.DecidePhoneEntry(id, posted: false, "", reason.Trim());
             Say("Phone entry " + row.Ref + " rejected: " + reason.Trim());
             _entriesSeen = -1;
             RefreshEntries();
@@ -1581,7 +1581,7 @@ public sealed class MainForm : Form
         var result = await _engine.PostEntryAsync(row.CompanyName, entry, CancellationToken.None, plan);
         if (result.Ok)
         {
-            _store.DecidePhoneEntry(id, accept: true, result.VoucherNumber, "");
+            _store.DecidePhoneEntry(id, posted: true, result.VoucherNumber, "");
             Say($"Posted into Tally as {entry.Kind} {result.VoucherNumber}.".Replace("  ", " "));
         }
         else
@@ -1592,7 +1592,7 @@ public sealed class MainForm : Form
             {
                 // On a refusal the entry stays pending unless the operator agrees to send Tally's
                 // reason back as a rejection.
-                _store.DecidePhoneEntry(id, accept: false, "", result.Error);
+                _store.DecidePhoneEntry(id, posted: false, "", result.Error);
             }
         }
     }
@@ -1864,9 +1864,9 @@ public sealed class MainForm : Form
         _syncButton.Enabled = true;
         _entriesSeen = -1;
         RefreshEntries();
-        // The link is started only when it is Disabled, so unlocking never starts a second
+        // The link is started only when it is Stopped, so unlocking never starts a second
         // connection alongside one still connecting.
-        if (_config.IsSetUp && _link.State == RelayState.Disabled)
+        if (_config.IsSetUp && _link.State == RelayState.Stopped)
         {
             _link.Start();
         }
@@ -1897,7 +1897,7 @@ public sealed class MainForm : Form
                 Set(_relayValue, App.Scrub("not reachable: " + (_link.LastError ?? "no answer")), Bad);
                 break;
             default:
-                // Disabled and any other state read according to the lock and set-up state.
+                // Stopped reads according to the lock and set-up state.
                 Set(_relayValue, _locked ? "not serving - log in first" : _config.IsSetUp ? "not connected" : "log in first", Muted);
                 break;
         }

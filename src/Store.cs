@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using TallyConnector.Relay;
 using TallyConnector.Tally;
 using static TallyConnector.Secrets;
 
@@ -641,7 +642,7 @@ public sealed class Store
         using var ms = new MemoryStream();
         // leaveOpen keeps the MemoryStream alive after the GZipStream is disposed. Disposing
         // writes the gzip footer, and ToArray must run after that to get a complete stream.
-        using (var gz = new GZipStream(ms, new ZLibCompressionOptions { CompressionLevel = 6 }, leaveOpen: true))
+        using (var gz = new GZipStream(ms, CompressionLevel.Optimal, leaveOpen: true))
             gz.Write(bytes);
         return ms.ToArray();
     }

@@ -60,15 +60,15 @@ static class Program
 
             // Only reaches here for probe, register, sync or serve, since help returned above;
             // probe leaves the exit code at zero, the others report theirs.
-            var config = Config.Load();
+            var settings = Config.Load();
             if (args.Any(a => a.Equals("--probe", StringComparison.OrdinalIgnoreCase)))
-                Probe.Run(config);
+                Probe.Run(settings);
             else if (args.Any(a => a.Equals("--serve", StringComparison.OrdinalIgnoreCase)))
-                Environment.ExitCode = Headless.Serve(config);
+                Environment.ExitCode = Headless.Serve(settings);
             else
                 Environment.ExitCode = args.Any(a => a.Equals("--register", StringComparison.OrdinalIgnoreCase))
-                    ? Headless.Register(config)
-                    : Headless.Sync(config);
+                    ? Headless.Register(settings)
+                    : Headless.Sync(settings);
             return;
         }
 

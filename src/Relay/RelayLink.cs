@@ -168,7 +168,7 @@ public sealed class RelayLink
             WebSocketReceiveResult result;
             do
             {
-                result = await ws.ReceiveAsync(buffer, ct);
+                result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     // A close frame with no status counts as code 0, which falls through to the
@@ -289,7 +289,7 @@ public sealed class RelayLink
         await _sendLock.WaitAsync(ct);
         // A socket that closed while waiting for the lock has its send skipped, so no error is
         // raised.
-        try { if (ws.State == WebSocketState.Open) await ws.SendAsync(bytes, type, endOfMessage: true, ct); }
+        try { if (ws.State == WebSocketState.Open) await ws.SendAsync(new ArraySegment<byte>(bytes), type, endOfMessage: true, ct); }
         finally { _sendLock.Release(); }
     }
 

@@ -171,14 +171,14 @@ public static class TallyRequests
     /// A positive AlterID asks only for ledgers changed after it, e.g. 1200 fetches AlterID 1201
     /// onward; zero or less fetches them all.
     /// </summary>
-    public static string Ledgers(string company, long sinceAlterId) => Collection("PPLedgers", "Ledger", company,
+    public static string Ledgers(string company, long sinceAlterId = 0) => Collection("PPLedgers", "Ledger", company,
         new[] { "Name", "Parent", "OpeningBalance", "ClosingBalance", "PartyGSTIN", "LedgerPhone",
                 "LedgerMobile", "Email", "Address", "LedStateName", "CreditLimit", "BillCreditPeriod",
                 "IsBillWiseOn", "AlterID", "GSTDutyHead" },
         sinceAlterId > 0 ? $"$AlterID > {sinceAlterId}" : null);
 
     // CLOSINGBALANCE on a stock item is the quantity held; rate and value sit alongside it.
-    public static string StockItems(string company, long sinceAlterId) => Collection("PPStockItems", "StockItem", company,
+    public static string StockItems(string company, long sinceAlterId = 0) => Collection("PPStockItems", "StockItem", company,
         new[] { "Name", "Parent", "Category", "BaseUnits", "ClosingBalance", "ClosingRate", "ClosingValue",
                 "ReorderBase", "HSNCode", "GSTRate", "AlterID", "HSNDetails.ApplicableFrom", "HSNDetails.HSNCode",
                 "GSTDetails.ApplicableFrom", "GSTDetails.RateDetails.GSTRateDutyHead",

@@ -35,6 +35,7 @@ sealed class StandIn : IDisposable
     }
 
     public static StandIn Tally() => new("tally", "TallyStandIn");
+    public static StandIn Relay() => new("relay", "RelayStandIn");
 
     public void Dispose()
     {
@@ -72,8 +73,10 @@ sealed class StandIn : IDisposable
             HistoryFrom = new DateOnly(2026, 4, 1),
             Companies = ["Acme Traders"],
         };
-        return (config, new Store(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db")));
+        return (config, NewStore());
     }
+
+    public static Store NewStore() => new(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
 
     public static PhoneEntry Entry(string json) => PhoneEntry.From(JsonDocument.Parse(json).RootElement)!;
 

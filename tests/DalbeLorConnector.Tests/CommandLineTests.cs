@@ -43,6 +43,25 @@ public class CommandLineTests
         Assert.Contains("ended on 31 January 2020", TodaysLog());
     }
 
+    [Fact]
+    public void HelpShowsItsMessageAndWaits()
+    {
+        using var run = new ProgramRun(null, "--help");
+        Thread.Sleep(8000);
+        Assert.False(run.Exited);
+    }
+
+    [Fact]
+    public void TheWindowStartsOnItsLoginDialog()
+    {
+        using var run = new ProgramRun(null);
+        Assert.Contains("starting, version", run.WaitFor("connector-*.log", "starting"));
+        Thread.Sleep(5000);
+        Assert.False(run.Exited);
+        Assert.True(File.Exists(Path.Combine(run.Folder, "connector.json")));
+        Assert.DoesNotContain("FATAL", run.WaitFor("connector-*.log", "starting"));
+    }
+
     internal static string TodaysLog() =>
         File.ReadAllText(Path.Combine(Config.LogDirectory, $"connector-{DateTime.Now:yyyy-MM-dd}.log"));
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using TallyConnector;
 using TallyConnector.Tally;
@@ -101,32 +100,18 @@ public class TallyJobsTests
     public void ProbeWritesTheReportAndTheFieldsFile()
     {
         using var tally = StandIn.Tally();
-        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "probe-" + Guid.NewGuid())).FullName;
-        foreach (var file in Directory.GetFiles(Path.Combine(StandIn.RepoRoot, "src", "bin", "Debug", "net48")))
-            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-        File.WriteAllText(Path.Combine(folder, "connector.json"), $$"""{"TallyUrl":"{{tally.Url}}","Companies":["Acme Traders"]}""");
-
         // Under Mono the shell cannot open the report, so Probe ends on a message box: a display is needed,
         // and the run is stopped once the files are written.
-        using var run = Process.Start(new ProcessStartInfo("xvfb-run", $"-a mono \"{Path.Combine(folder, "DalbeLorConnector.exe")}\" --probe")
-            { UseShellExecute = false, WorkingDirectory = folder })!;
-        string report = "";
-        for (var waited = 0; waited < 120 && !report.Contains("Three numbers decide"); waited++)
-        {
-            Thread.Sleep(500);
-            var written = Directory.GetFiles(folder, "probe-*.txt");
-            report = written.Length > 0 ? File.ReadAllText(written[0]) : "";
-        }
-        // Only the program is ended; xvfb-run then takes its display down itself.
-        Process.Start("pkill", $"-f \"^mono {folder}\"")!.WaitForExit();
-        run.WaitForExit(10000);
+        using var run = new ProgramRun($$"""{"TallyUrl":"{{tally.Url}}","Companies":["Acme Traders"]}""", "--probe");
+
+        var report = run.WaitFor("probe-*.txt", "Three numbers decide");
 
         Assert.Contains("ping                OK", report);
         Assert.Contains("companies           2", report);
         Assert.Contains("licence             Gold", report);
         Assert.Contains("groups              12 in 6 primary groups, 0 unresolved", report);
         Assert.Matches(@"vouchers \S+ \S+ \S+ +6 vouchers, 18 ledger lines, 4 stock lines, 0 unbalanced", report);
-        Assert.Contains("BankAccHolderName", File.ReadAllText(Directory.GetFiles(folder, "fields-*.txt").Single()));
+        Assert.Contains("BankAccHolderName", run.WaitFor("fields-*.txt", "BankAccHolderName"));
     }
 
     /// <summary>The snapshot that follows `since` in a pull, as the phone receives it.</summary>

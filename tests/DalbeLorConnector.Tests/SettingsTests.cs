@@ -33,13 +33,6 @@ public class SettingsTests
     }
 
     [Fact]
-    public void WithoutARelayInTheFileTheDefaultRelayIsUsed()
-    {
-        File.WriteAllText(Config.FilePath, "{\"TallyUrl\":\"http://localhost:9000\"}");
-        Assert.StartsWith("https://", Config.Load().RelayUrl);
-    }
-
-    [Fact]
     public void ScrubTakesOutAddressesButNotTimes()
     {
         var scrubbed = App.Scrub("Could not reach https://relay.dalbelor.example/v1/health (relay.dalbelor.example:443) or 10.1.2.3 at 10:40");

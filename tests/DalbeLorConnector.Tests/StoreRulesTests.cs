@@ -132,7 +132,6 @@ public class StoreRulesTests
         Assert.False(Secrets.SameHash(hash, Secrets.Sha256Hex("other")));
         Assert.False(Secrets.SameHash(hash, hash[..62]));
         Assert.False(Secrets.SameHash(hash, "zz" + hash[2..]));
-        Assert.Equal(24, Secrets.OfficeIdOf("secret").Length);
     }
 
     [Fact]

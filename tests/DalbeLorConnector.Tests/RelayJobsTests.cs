@@ -163,7 +163,7 @@ public class RelayJobsTests
     }
 
     /// <summary>Makes every kept snapshot older than the retention age.</summary>
-    static void Age(Store store)
+    internal static void Age(Store store)
     {
         using var c = new SqliteConnection("Data Source=" + store.Path);
         c.Open();

@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using TallyConnector;
 using TallyConnector.Relay;
 using TallyConnector.Tally;
@@ -53,13 +52,7 @@ public class StoreRulesTests
         store.Ack(device, acme, 2);
 
         Assert.Equal(0, store.Prune(acme));   // all of them younger than the retention age
-        using (var c = new SqliteConnection("Data Source=" + store.Path))
-        {
-            c.Open();
-            using var age = c.CreateCommand();
-            age.CommandText = "UPDATE snapshots SET pushed_at = datetime('now', '-30 days')";
-            age.ExecuteNonQuery();
-        }
+        RelayJobsTests.Age(store);
         // The phone has pulled up to 2, so 3 onwards stay although only the newest five must.
         Assert.Equal(2, store.Prune(acme));
         Assert.Equal(3, store.Pull(acme, 2)!.Snapshots.First().Seq);

@@ -369,9 +369,11 @@ public static class TallyReader
                 if (amt != 0m) entries.Add(new VoucherEntryRow(lname, amt));
             }
             var inv = Children(v, "ALLINVENTORYENTRIES.LIST");
-            // Both inventory list forms are merged, and the combined list feeds the allocation
-            // pass and the item rows.
-            inv.AddRange(Children(v, "INVENTORYENTRIES.LIST"));
+            // The plain inventory list is read only when the ALLINVENTORYENTRIES form is absent,
+            // as with the ledger legs, so a stock line is never counted twice; the list feeds the
+            // allocation pass and the item rows.
+            if (inv.Count == 0)
+                inv = Children(v, "INVENTORYENTRIES.LIST");
             // When the ledger legs do not balance, add the inventory lines' accounting
             // allocations, summed per ledger.
             if (Math.Abs(entries.Sum(e => e.Amount)) > 0.005m)

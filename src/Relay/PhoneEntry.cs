@@ -51,8 +51,9 @@ public sealed class PhoneEntry
             // from the element avoids round-tripping through a string.
             if (element.Deserialize<PhoneEntry>(JsonOptions) is not { } e)
                 return null;
-            // Ids are 1 to 64 characters; an absent id stays empty and is rejected here.
-            if (e.Id.Length == 0 || e.Id.Length > 64)
+            // Ids are 1 to 64 characters; an absent id stays empty and is rejected here, and an
+            // explicit null is rejected the same way.
+            if (e.Id is not { Length: > 0 and <= 64 })
                 return null;
             // Kind is matched case-sensitively, so "Sales" is rejected even though property names
             // are read case-insensitively.
@@ -64,12 +65,12 @@ public sealed class PhoneEntry
                 return null;
             // Zero and negative amounts are both rejected; the sign of each ledger line is set by
             // the kind, not by the amount.
-            if (e.Party.Length == 0 || e.Amount <= 0)
+            if (e.Party is not { Length: > 0 } || e.Amount <= 0)
                 return null;
-            if (e.IsMoney && e.Account.Length == 0)
+            if (e.IsMoney && e.Account is not { Length: > 0 })
                 return null;
             // A sales entry needs at least one item and a sales ledger.
-            return !e.IsMoney && (e.Items.Count == 0 || e.SalesLedger.Length == 0) ? null : e;
+            return !e.IsMoney && (e.Items is not { Count: > 0 } || e.SalesLedger is not { Length: > 0 }) ? null : e;
         }
         catch (JsonException) { return null; }
     }

@@ -34,6 +34,10 @@ public class EntryRulesTests
             good.Replace("5}", "-5}"),
             good.Replace("\"Cash\"", "\"\""),
             good.Replace("5}", "\"five\"}"),
+            good.Replace("\"e1\"", "null"),
+            good.Replace("\"P\"", "null"),
+            good.Replace("\"Cash\"", "null"),
+            """{"id":"s1","kind":"sales","date":"2026-12-01","party":"P","amount":5,"salesLedger":"Sales","items":null}""",
             """{"id":"s1","kind":"sales","date":"2026-12-01","party":"P","amount":5,"salesLedger":"Sales"}""",
             """{"id":"s1","kind":"sales","date":"2026-12-01","party":"P","amount":5,"items":[{"itemName":"Nail","qty":1,"unit":"Nos","rate":5,"amount":5}]}""",
         })

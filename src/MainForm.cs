@@ -1351,6 +1351,13 @@ public sealed class MainForm : Form
                     return;
                 }
 
+                // The status is read again, because the operator may have accepted or rejected
+                // this entry while an earlier one was going in.
+                if (_store.PhoneEntry(row.Id)?.Status != "pending")
+                {
+                    continue;
+                }
+
                 await AutoPostOneAsync(row, entry);
             }
         }
@@ -1476,10 +1483,14 @@ public sealed class MainForm : Form
 
         if (!accept)
         {
+            // The id is held while the reason is typed, because the watch timer ticks behind the
+            // box and the auto-post would otherwise post the entry being rejected.
+            _posting.Add(id);
             var reason = Microsoft.VisualBasic.Interaction.InputBox(
                 "Why is this entry not going into Tally?\n\n" +
                 $"{entry.Summary}, {entry.Amount:N2} dated {FriendlyDate(entry.Date)}.\n\n" +
                 "The phone will show your reason.", "Reject entry", "Not correct; please re-enter.");
+            _posting.Remove(id);
             // Cancel returns an empty string from InputBox, so cancelling, or clearing the text,
             // leaves the entry pending.
             if (string.IsNullOrWhiteSpace(reason))

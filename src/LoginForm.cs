@@ -436,7 +436,13 @@ public sealed class LoginForm : Form
             // Refreshes the key panel's serial and email line when the fields were just filled in.
             if (_keyPanel.Visible) Show(_keyPanel);
         }
-        catch (Exception) { _fromTally.Text = "Open Tally on this PC and the serial and email fill in on their own. Or type them in."; }
+        catch (Exception)
+        {
+            // A malformed Tally address fails before the ping, so the status line still says
+            // "checking"; it says the address is wrong instead.
+            if (_tallyStatus.ForeColor == Muted) { _tallyStatus.ForeColor = Bad; _tallyStatus.Text = "Tally: not a usable address"; }
+            _fromTally.Text = "Open Tally on this PC and the serial and email fill in on their own. Or type them in.";
+        }
     }
 
     // ------------------------------------------------------------------ register

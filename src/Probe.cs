@@ -51,18 +51,20 @@ internal static class Probe
             line("STOPPED: " + e.Message);
         }
 
+        var saved = false;
         try
         {
             // UTF-8 without a byte-order mark, so the text opens plainly in any editor and
             // message.
             File.WriteAllText(file, report.ToString(), new UTF8Encoding(false));
+            saved = true;
             Show(report.ToString(), file);
         }
         catch (Exception e)
         {
-            // When the file cannot be written the whole report is shown in a message box instead,
-            // so nothing is lost.
-            Tell(report + "\n\n(Could not save the file: " + e.Message + ")");
+            // When the file cannot be written or opened the whole report is shown in a message
+            // box instead, so nothing is lost.
+            Tell(report + (saved ? "\n\n(Saved as " + file + ", but it could not be opened: " : "\n\n(Could not save the file: ") + e.Message + ")");
         }
     }
 

@@ -254,10 +254,13 @@ public sealed class SyncEngine
         // same company is its own read.
         string key = $"{company}|{TallyRequests.TallyDate(from)}|{TallyRequests.TallyDate(to)}";
         // A repeat within ten minutes still answers true, because the read is considered in hand.
-        if (_historyStarted.TryGetValue(key, out DateTime started) && DateTime.UtcNow - started < TimeSpan.FromMinutes(10)) return true;
-        // The start is stamped before the task runs, so two requests arriving together start only
-        // one read.
-        _historyStarted[key] = DateTime.UtcNow;
+        // The check and the stamp are made under one lock, before the task runs, so two requests
+        // arriving together start only one read.
+        lock (_historyStarted)
+        {
+            if (_historyStarted.TryGetValue(key, out DateTime started) && DateTime.UtcNow - started < TimeSpan.FromMinutes(10)) return true;
+            _historyStarted[key] = DateTime.UtcNow;
+        }
         _ = Task.Run(async () =>
         {
             try { await ReadHistoryAsync(company, from, to, CancellationToken.None); }

@@ -287,7 +287,7 @@ public sealed class PhoneService(Config config, Store store, SyncEngine engine)
         return Ok(new
         {
             accepted,
-            company = accepted,
+            company = company.Name,
             message = accepted
                 ? "Reading that period from Tally; it reaches the phone shortly."
                 : "That company is not open in Tally on the PC."

@@ -117,9 +117,10 @@ public sealed class TallyClient
             used.Add(m.Groups[1].Value);
         // These two are bound by XML itself and never need declaring.
         used.Remove("xml"); used.Remove("xmlns");
-        // Declarations are matched anywhere in the text, so a prefix declared in one subtree also
-        // counts as declared for another.
-        foreach (Match m in Regex.Matches(xml, @"xmlns:([A-Za-z_][\w.-]*)\s*=")) used.Remove(m.Groups[1].Value);
+        // Only declarations on the root element's start tag cover the whole document; a prefix
+        // declared on an inner element is declared on the wrapper too, for its other uses.
+        var root = Regex.Match(xml, @"<[A-Za-z_][^>]*>").Value;
+        foreach (Match m in Regex.Matches(root, @"xmlns:([A-Za-z_][\w.-]*)\s*=")) used.Remove(m.Groups[1].Value);
         if (used.Count == 0) return xml;
 
         // The document's own prolog has to stay first.

@@ -9,10 +9,10 @@ using static TallyConnector.Secrets;
 namespace TallyConnector;
 
 /// Shared-mode SQLite store: the office keeps the companies' data so phones
-/// can pull it. PLAN-HA §2.2.
+/// can pull it.
 public sealed class Store
 {
-    // Retention, PLAN-HA §3.5.
+    // Retention.
     const int KeepRecent = 5, KeepDays = 14;
     const int MaxBytesPerPull = 4 * 1024 * 1024; // one pull's payload, before a further batch
 
@@ -74,7 +74,7 @@ public sealed class Store
 
     public string Path { get; }
 
-    // Shared mode's own schema (PLAN-HA §2.2, §3.5): companies are primary
+    // Shared mode's own schema: companies are primary
     // data here, devices are who may pull it, a snapshot's payload is one
     // push's rows, gzipped, and phone entries wait for the office.
     const string Schema = """
@@ -154,9 +154,9 @@ public sealed class Store
         Exec(c, Schema);
     }
 
-    // -- Phone entries (4 Nov 2026) ----------------------------------------
+    // -- Phone entries ----------------------------------------------------
     // Entries made on a phone. The office pulls pending ones out of SQLite
-    // and posts them into Tally; the phone reads the outcome back. PLAN-SESSION-1-2.md §3c.
+    // and posts them into Tally; the phone reads the outcome back.
 
     /// Store entries a phone pushed. `id` is the phone's own guid; one already
     /// here is skipped, and the count of new ones is returned.
@@ -289,7 +289,7 @@ public sealed class Store
     }
 
     // -- Retention -------------------------------------------------------
-    // PLAN-HA §3.5: drop a company's oldest snapshots, but never one a
+    // Drop a company's oldest snapshots, but never one a
     // known device still hasn't pulled past, never the recent ones, and
     // never one younger than the retention age. Original data lives in
     // Tally, so pruning only trades away coverage of gaps — and a pull
@@ -348,7 +348,7 @@ public sealed class Store
     }
 
     /// Resolve a presented secret to its device, checking the full hash —
-    /// the prefix only narrows the lookup (PLAN-HA §3.1).
+    /// the prefix only narrows the lookup.
     public DeviceRow? FindDevice(string secret)
     {
         using var c = Open();
@@ -513,7 +513,7 @@ public sealed class Store
             "SELECT MIN(seq) FROM snapshots WHERE company_id = $id", ("$id", companyId));
 
         // A first pull needs a full snapshot among the kept ones to start
-        // from (PLAN-HA §3.1); without one the device must resync.
+        // from; without one the device must resync.
         if (since == 0 && oldestKept is not null)
         {
             var fullInWindow = ScalarOrNull<long>(c,

@@ -310,23 +310,22 @@ public static class TallyReader
     {
         // Unlike groups and ledgers, bill amounts keep their sign by default and are negated only
         // with flipSign.
-        var expSign = flipSign ? -1m : 1m;
-        var tentative = Nodes(doc, "BILLS").Select(b =>
+        var sign = flipSign ? -1m : 1m;
+        return Nodes(doc, "BILLS").Select(b =>
         {
-            var due = TallyValue.Date(b, "BILLDATE");
+            var billDate = TallyValue.Date(b, "BILLDATE");
             var credit = TallyValue.CreditDays(b, "BILLCREDITPERIOD");
             var name = TallyValue.Text(b, "NAME");
             name = name.Length > 0 ? name : Attr(b, "NAME");
             var parent = TallyValue.Text(b, "PARENT");
             // Due date stays null when BILLDATE is missing; the credit period is still kept on the
             // row.
-            return new BillRow(name, parent, due, due?.AddDays(credit),
-                expSign * TallyValue.Num(b, "OPENINGBALANCE"),
-                expSign * TallyValue.Num(b, "CLOSINGBALANCE"), credit);
+            return new BillRow(name, parent, billDate, billDate?.AddDays(credit),
+                sign * TallyValue.Num(b, "OPENINGBALANCE"),
+                sign * TallyValue.Num(b, "CLOSINGBALANCE"), credit);
         }).Where(b => b.LedgerName.Length > 0 && b.BillName.Length > 0
                        && b.ClosingAmount != 0m)
           .ToList();
-        return tentative;
     }
 
     // The company GSTIN most often printed on the vouchers.
@@ -408,7 +407,7 @@ public static class TallyReader
                 if (godown.Length == 0) godown = TallyValue.Text(si, "GODOWNNAME");
                 // Descriptions from the wrapped list and from direct children are joined one per
                 // line, blanks removed.
-                var user = string.Join("\n", Children(si, "BASICUSERDESCRIPTION.LIST")
+                var description = string.Join("\n", Children(si, "BASICUSERDESCRIPTION.LIST")
                                         .SelectMany(l => l.Elements("BASICUSERDESCRIPTION"))
                                         .Concat(si.Elements("BASICUSERDESCRIPTION"))
                     .Select(e => e.Value.Trim()).Where(s => s.Length > 0));
@@ -419,7 +418,7 @@ public static class TallyReader
                     TallyValue.Rate(si, "RATE"),
                     qty.Unit,
                     Math.Abs(TallyValue.Num(si, "AMOUNT")),
-                    user,
+                    description,
                     Math.Abs(TallyValue.Num(si, "DISCOUNT")),
                     StockDirection(qty.Qty, typeParents.GetValueOrDefault(type, type))));
             }

@@ -106,7 +106,7 @@ public sealed class LoginForm : Form
                                            (_relayStatus, ClientSize.Height - 58 + Font.Height + 2) })
         {
             label.AutoSize = false;
-            label.Size = new Size(ClientSize.Width - 72 - 130, Font.Height + 2);
+            label.Size = new Size(Inner - 130, Font.Height + 2);
             label.Location = new Point(Side, y);
             label.ForeColor = Muted;
             label.Font = new Font("Segoe UI", 9.5f);
@@ -206,9 +206,9 @@ public sealed class LoginForm : Form
     };
 
     /// <summary>
-    /// Small upper-case caption placed above a field. It has nothing to do with the activation key.
+    /// Small upper-case caption placed above a field.
     /// </summary>
-    private static Label Key(string text, int y, int x) => new()
+    private static Label Caption(string text, int y, int x) => new()
     {
         Text = text.ToUpperInvariant(),
         Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
@@ -259,15 +259,15 @@ public sealed class LoginForm : Form
         // at 36 + 264 + 20 = 320.
         int half = (Inner - 20) / 2, right = Side + half + 20;
 
-        p.Controls.Add(Key("Your name", y, Side));
-        p.Controls.Add(Key("Your phone number", y, right));
+        p.Controls.Add(Caption("Your name", y, Side));
+        p.Controls.Add(Caption("Your phone number", y, right));
         StyleBox(_name, Side, y + 22, half); _name.MaxLength = 120;
         StyleBox(_phone, right, y + 22, half, mono: true); _phone.MaxLength = 30;
         p.Controls.Add(_name); p.Controls.Add(_phone);
         y += 74;
 
-        p.Controls.Add(Key("Tally serial number", y, Side));
-        p.Controls.Add(Key("Tally.NET account email", y, right));
+        p.Controls.Add(Caption("Tally serial number", y, Side));
+        p.Controls.Add(Caption("Tally.NET account email", y, right));
         StyleBox(_serial, Side, y + 22, half, mono: true); _serial.MaxLength = 20;
         StyleBox(_email, right, y + 22, half); _email.MaxLength = 120;
         p.Controls.Add(_serial); p.Controls.Add(_email);
@@ -323,7 +323,7 @@ public sealed class LoginForm : Form
         _keyFor.Font = new Font("Segoe UI", 10.5f, FontStyle.Bold);
         p.Controls.Add(_keyFor); y += Font.Height + 24;
 
-        p.Controls.Add(Key("Activation key", y, Side));
+        p.Controls.Add(Caption("Activation key", y, Side));
         _key.Location = new Point(Side, y + 24);
         // MaxLength of 12 leaves room for separators that NormaliseKey strips; the login checks
         // for eight characters after normalising.

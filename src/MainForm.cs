@@ -787,7 +787,6 @@ public sealed class MainForm : Form
 
         var scroller = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 12, 14, 8) };
         scroller.AutoScroll = true;
-        var host = scroller;
         _detailTitle.Font = new Font("Segoe UI", 12f, FontStyle.Bold);
         _detailTitle.AutoSize = false;
         _detailTitle.Dock = DockStyle.Top;
@@ -846,13 +845,13 @@ public sealed class MainForm : Form
         _detailEmpty.Dock = DockStyle.Top;
 
         // Top-docked controls stack in reverse order of being added, so the title, added last, ends up at the top.
-        host.Controls.Add(_detailItems);
-        host.Controls.Add(_detailItemsHead);
-        host.Controls.Add(_detailFlag);
-        host.Controls.Add(_detailGrid);
-        host.Controls.Add(_detailEmpty);
-        host.Controls.Add(_detailSub);
-        host.Controls.Add(_detailTitle);
+        scroller.Controls.Add(_detailItems);
+        scroller.Controls.Add(_detailItemsHead);
+        scroller.Controls.Add(_detailFlag);
+        scroller.Controls.Add(_detailGrid);
+        scroller.Controls.Add(_detailEmpty);
+        scroller.Controls.Add(_detailSub);
+        scroller.Controls.Add(_detailTitle);
 
         pane.Controls.Add(scroller);
         pane.Controls.Add(bottom);

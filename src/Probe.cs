@@ -58,7 +58,7 @@ internal static class Probe
             // message.
             File.WriteAllText(file, report.ToString(), new UTF8Encoding(false));
             saved = true;
-            Show(report.ToString(), file);
+            Show(file);
         }
         catch (Exception e)
         {
@@ -417,10 +417,8 @@ internal static class Probe
         }
     }
 
-    static void Show(string text, string path)
+    static void Show(string path)
     {
-        // The shell opens the file with whatever program handles .txt; the text argument is not
-        // used.
         Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });   // opens in the default program for text files
     }
 

@@ -348,8 +348,8 @@ public sealed class SyncEngine
                                     is { Length: > 0 } main
                         ? main
                         : godowns.FirstOrDefault(g => g.Name.StartsWith("main", StringComparison.OrdinalIgnoreCase)).Name
-                           is { Length: > 0 } contains
-                            ? contains
+                           is { Length: > 0 } startsWithMain
+                            ? startsWithMain
                             : godowns.FirstOrDefault(g => g.Parent.Length == 0).Name is { Length: > 0 } root
                                 ? root
                                 : godowns.Count > 0 ? godowns[0].Name : defaultGodown;

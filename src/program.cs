@@ -127,8 +127,8 @@ static class Program
         {
             // Only here to satisfy the login form's constructor; the main form is given the config
             // alone.
-            var store0 = new Store(Config.StorePath);
-            using var first = new LoginForm(config, new SyncEngine(config, store0), false);
+            var store = new Store(Config.StorePath);
+            using var first = new LoginForm(config, new SyncEngine(config, store), false);
             first.StartPosition = FormStartPosition.CenterScreen;
             first.ShowDialog();
         }
